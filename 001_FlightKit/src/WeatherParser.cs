@@ -87,7 +87,7 @@ internal static class WeatherParser
         var m = new Metar { Raw = string.Join(" ", tokens.Skip(i)) };
         if (i < tokens.Count && (tokens[i] == "METAR" || tokens[i] == "SPECI"))
         {
-            m.Type = tokens[i] == "SPECI" ? ReportType.Special : ReportType.Routine;
+            m.Type = tokens[i] == "SPECI" ? ReportType.Speci : ReportType.Metar;
             i++;
         }
         while (i < tokens.Count && (tokens[i] == "COR" || tokens[i] == "AMD"))
@@ -701,7 +701,7 @@ internal static class WeatherParser
             }
             if (tok == "SKC" || tok == "CLR" || tok == "NSC" || tok == "NCD")
             {
-                Sky = tok == "SKC" ? SkyClear.SkyClear : tok == "CLR" ? SkyClear.Clear : tok == "NSC" ? SkyClear.NoSignificantCloud : SkyClear.NoAmplifyingInfo;
+                Sky = tok == "SKC" ? SkyClear.SkyClear : tok == "CLR" ? SkyClear.Clear : tok == "NSC" ? SkyClear.NoSignificantCloud : SkyClear.NoCloudDetected;
                 i++;
                 return true;
             }
