@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using FlightKit.Core;
 
 namespace FlightKit.Desktop;
 
@@ -155,7 +154,7 @@ internal sealed class BoardingPassPage : ToolPage
 
         var middle = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background };
         middle.Controls.Add(_result);
-        middle.Controls.Add(Spacer(DockStyle.Right, 16));
+        middle.Controls.Add(Spacer(DockStyle.Left, 16));
         middle.Controls.Add(_readCard);
         middle.Controls.Add(_createCard);
 

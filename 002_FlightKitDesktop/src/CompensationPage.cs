@@ -1,5 +1,4 @@
 using System.Globalization;
-using FlightKit.Core;
 
 namespace FlightKit.Desktop;
 
@@ -184,8 +183,8 @@ internal sealed class CompensationPage : ToolPage
         {
             From = from!,
             To = to!,
-            Carrier = _carrier.SelectedIndex switch { 0 => CarrierRegion.Eu, 1 => CarrierRegion.Uk, _ => CarrierRegion.Other },
-            Disruption = _disruption.SelectedIndex switch { 0 => DisruptionType.Delay, 1 => DisruptionType.Cancelled, _ => DisruptionType.Denied },
+            Carrier = _carrier.SelectedIndex switch { 0 => CarrierRegion.EuropeanUnion, 1 => CarrierRegion.UnitedKingdom, _ => CarrierRegion.Other },
+            Disruption = _disruption.SelectedIndex switch { 0 => DisruptionType.Delay, 1 => DisruptionType.Cancellation, _ => DisruptionType.DeniedBoarding },
             ArrivalDelay = TimeSpan.FromHours((double)_delayHours.Value) + TimeSpan.FromMinutes((double)_delayMinutes.Value),
             NoticeDays = (int)_notice.Value,
             Rerouted = _disruption.SelectedIndex == 1 ? _reroutedCancel.Checked : _reroutedDenied.Checked,
@@ -233,15 +232,15 @@ internal sealed class CompensationPage : ToolPage
 
         // First throws unless Calculate returns one result per regime, so both EU and UK entries
         // must always be present.
-        Fill(_eu, results.First(r => r.Regime == CompensationRegime.Eu));
-        Fill(_uk, results.First(r => r.Regime == CompensationRegime.Uk));
+        Fill(_eu, results.First(r => r.Regime == CompensationRegime.EU261));
+        Fill(_uk, results.First(r => r.Regime == CompensationRegime.UK261));
 
         LayoutResult();
     }
 
     private void Fill(ResultBlock block, CompensationResult r)
     {
-        block.Title = RegimeName(r.Regime) + "  —  " + L.T(r.Regime == CompensationRegime.Eu ? "Eu261Area" : "Uk261Area");
+        block.Title = RegimeName(r.Regime) + "  —  " + L.T(r.Regime == CompensationRegime.EU261 ? "Eu261Area" : "Uk261Area");
         // The badge reads in order: not applicable, then an eligible amount, then covered but not
         // owed, each with its own colour below.
         block.BadgeText = !r.Applies ? L.T("DoesNotApply")
@@ -257,7 +256,7 @@ internal sealed class CompensationPage : ToolPage
         block.Invalidate();
     }
 
-    private static string RegimeName(CompensationRegime regime) => regime == CompensationRegime.Eu ? "EU261" : "UK261";
+    private static string RegimeName(CompensationRegime regime) => regime == CompensationRegime.EU261 ? "EU261" : "UK261";
 
     private static string Money(decimal amount, string currency)
     {

@@ -1,5 +1,4 @@
 using System.Globalization;
-using FlightKit.Core;
 
 using Color = System.Drawing.Color;
 using Font = System.Drawing.Font;
@@ -154,7 +153,7 @@ internal sealed class BoardingPassCard : Control
             // Cells are whole pixels so modules align with the grid; at least 1 even when the stub
             // is too small, in which case the code overflows rather than vanishing. Example: 180
             // px available and a 25-module code gives 33 cells of 5 px, a 165 px square.
-            float cell = Math.Max(1f, MathF.Floor(available / cells));
+            float cell = Math.Max(1f, (float)Math.Floor(available / cells));
             float side = cell * cells;
             float qx = stubX + (stubW - side) / 2f;
             float qy = card.Y + 52f;

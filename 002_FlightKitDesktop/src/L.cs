@@ -3,7 +3,7 @@ namespace FlightKit.Desktop;
 /// <summary>
 /// Interface text in seven languages.
 /// </summary>
-internal static class L
+internal static partial class L
 {
     /// <summary>Available languages, in the order they appear in the menu.</summary>
     public static readonly (string Code, string Label)[] Languages =
@@ -14,16 +14,17 @@ internal static class L
 
     private static readonly string SettingsFile = ResolveSettingsFile();
 
-    private static readonly Dictionary<string, Dictionary<string, string>> Text;
+    private static readonly Dictionary<string, Dictionary<string, string>> Text = Table().ToDictionary(
+        row => row[0], row => Enumerable.Range(1, row.Length - 1).ToDictionary(i => Languages[i - 1].Code, i => row[i]));
 
     // Next to the executable when that folder can be written to, otherwise under local application data.
     private static string ResolveSettingsFile()
     {
         try
         {
-            // ProcessPath can be null, which leaves the folder empty and sends the file to the
-            // fallback location.
-            string? folder = Path.GetDirectoryName(Environment.ProcessPath);
+            // Under Mono, ProcessPath names the mono runtime, not this program, so the folder is
+            // taken from the program's own path. An empty folder sends the file to the fallback location.
+            string? folder = Path.GetDirectoryName(Application.ExecutablePath);
             if (!string.IsNullOrEmpty(folder) && IsWritable(folder))
                 return Path.Combine(folder, "FlightKit.lang");
         }

@@ -114,7 +114,10 @@ public sealed class MainForm : Form
     internal void OpenRoute(Airport from, Airport to)
     {
         _route.SetAirports(from, to);
+        // Setting SelectedIndex neither repaints the sidebar nor raises SelectedChanged, so both are done here.
         _nav.SelectedIndex = 0;
+        _nav.Invalidate();
+        ShowPage(0);
     }
 
     internal Airport? RouteFrom => _route.From;

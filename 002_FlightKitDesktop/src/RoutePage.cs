@@ -1,4 +1,3 @@
-using FlightKit.Core;
 
 namespace FlightKit.Desktop;
 
