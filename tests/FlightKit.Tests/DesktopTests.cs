@@ -185,4 +185,40 @@ public sealed class DesktopTests : IDisposable
         Assert.Equal("45 min", ToolPage.Duration(TimeSpan.FromMinutes(45)));
         Assert.Equal("0° N", ToolPage.Course(359.6));
     }
+
+    [Fact]
+    public void LanguageSwitchReopensTheWindowInThatLanguage()
+    {
+        Click(Field<NavList>(_form, "_nav"), 60, 3 * 56 + 20);
+        var language = Field<Panel>(_form, "_header").Controls.OfType<ComboBox>().Single();
+        language.SelectedIndex = Array.FindIndex(L.Languages, l => l.Code == "fr");
+        Application.DoEvents();
+        Assert.True(_form.LanguageChanged);
+        Assert.False(_form.Visible);
+        Assert.Equal(("fr", "Trajet"), (L.Current, L.T("NavRoute")));
+        // The choice is saved: a new start of the program reads it back.
+        Assert.Equal("fr", typeof(L).GetMethod("Detect", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
+
+        using var reopened = new MainForm(_form.CurrentPage);
+        Assert.Equal(3, reopened.CurrentPage);
+        Assert.Equal(L.T("PassTitle"), Field<List<ToolPage>>(reopened, "_pages")[3].Controls[1].Controls.OfType<Label>().First().Text);
+        Assert.NotEqual("Boarding pass", L.T("PassTitle"));
+    }
+
+    [Fact]
+    public void EveryTextHasAllLanguagesWithTheSamePlaceholders()
+    {
+        var text = (Dictionary<string, Dictionary<string, string>>)typeof(L)
+            .GetField("Text", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        string Holes(string s) => string.Join(",", System.Text.RegularExpressions.Regex.Matches(s, @"\{\d+\}").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).OrderBy(v => v));
+        foreach (var pair in text)
+        {
+            var (key, row) = (pair.Key, pair.Value);
+            Assert.Equal(L.Languages.Select(l => l.Code), row.Keys);
+            Assert.All(row.Values, v => Assert.Equal(Holes(row["en"]), Holes(v)));
+            Assert.All(row.Values, v => Assert.False(string.IsNullOrWhiteSpace(v), key));
+        }
+        Assert.All(Enum.GetNames(typeof(CompensationReason)), r => Assert.True(text.ContainsKey("Reason" + r)));
+        Assert.All(Enum.GetNames(typeof(Cabin)), c => Assert.True(text.ContainsKey("Cabin" + c)));
+    }
 }
