@@ -252,6 +252,16 @@ internal static class Theme
     private static int LineHeight(Font font) =>
         TextRenderer.MeasureText("Ág", font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix).Height;
 
+    /// <summary>A rounded frame filling a control of that size, with a 1 px Border line kept crisp inside it.</summary>
+    public static void DrawFrame(Graphics g, Size size, float radius, Color fill)
+    {
+        using var path = RoundedRect(new RectangleF(0.5f, 0.5f, size.Width - 1f, size.Height - 1f), radius);
+        using var brush = new SolidBrush(fill);
+        using var border = new Pen(Border);
+        g.FillPath(brush, path);
+        g.DrawPath(border, path);
+    }
+
     /// <summary>A rectangle with all four corners rounded; the caller disposes the path.</summary>
     public static GraphicsPath RoundedRect(RectangleF rect, float radius)
     {

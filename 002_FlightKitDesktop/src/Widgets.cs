@@ -94,13 +94,7 @@ internal sealed class StatTile : Control
         var g = e.Graphics;
         g.Clear(BackColor);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var path = Theme.RoundedRect(new RectangleF(0.5f, 0.5f, Width - 1f, Height - 1f), 10f))
-        using (var fill = new SolidBrush(Theme.SurfaceHigh))
-        using (var border = new Pen(Theme.Border))
-        {
-            g.FillPath(fill, path);
-            g.DrawPath(border, path);
-        }
+        Theme.DrawFrame(g, Size, 10f, Theme.SurfaceHigh);
 
         const TextFormatFlags line = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix
                                      | TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter;
@@ -171,13 +165,7 @@ internal sealed class ToggleBar : Control
         var g = e.Graphics;
         g.Clear(BackColor);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var path = Theme.RoundedRect(new RectangleF(0.5f, 0.5f, Width - 1f, Height - 1f), 9f))
-        using (var fill = new SolidBrush(Theme.Surface))
-        using (var border = new Pen(Theme.Border))
-        {
-            g.FillPath(fill, path);
-            g.DrawPath(border, path);
-        }
+        Theme.DrawFrame(g, Size, 9f, Theme.Surface);
 
         var segment = SegmentWidth;
         for (var i = 0; i < _items.Count; i++)
