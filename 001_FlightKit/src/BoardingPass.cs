@@ -99,7 +99,7 @@ public sealed class BoardingPass
 
 		// Decoded barcode text can carry a trailing newline.
 		var data = barcode.TrimStart().TrimEnd('\r', '\n');
-		if (data.Length < 23)
+		if (data.Length < 60)
 			throw new FormatException("Too short for a boarding pass barcode (at least 60 characters are expected).");
 
 		// The reader never throws on short data: missing characters come back as blanks, so a

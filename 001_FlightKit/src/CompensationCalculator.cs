@@ -130,7 +130,8 @@ namespace FlightKit
             result.BandAmount = BandAmount(regime, band);
 
             // --- Did the experience qualify as a disruption? ---
-            if (request.ExtraordinaryCircumstances)
+            // Extraordinary circumstances excuse delays and cancellations, not denied boarding.
+            if (request.ExtraordinaryCircumstances && request.Disruption != DisruptionType.DeniedBoarding)
             {
                 reasons.Add(CompensationReason.ExtraordinaryCircumstances);
                 result.Reasons = reasons;

@@ -16,8 +16,8 @@ public sealed record RunwayVisualRange
     /// <summary>"ft" or "m".</summary>
     public string Unit { get; init; } = "m";
     /// <summary>
-    /// LessThan and MoreThan mark values at the limit of what the sensor reports. Both are printed
-    /// before the number in ToString.
+    /// LessThan and MoreThan mark values at the limit of what the sensor reports. ToString prints
+    /// them before the number, or MoreThan before the upper end of a variable range.
     /// </summary>
     public bool LessThan { get; init; }
     public bool MoreThan { get; init; }
@@ -28,13 +28,13 @@ public sealed record RunwayVisualRange
     {
         var sb = new System.Text.StringBuilder("RWY ").Append(Runway).Append(": ");
         if (LessThan) sb.Append("less than ");
-        if (MoreThan) sb.Append("more than ");
+        if (MoreThan && VariableTo is null) sb.Append("more than ");
         // "#,0" with the invariant culture always uses a comma as the thousands separator,
         // whatever the current culture. For example, 6000 renders as "6,000".
         sb.Append(Value.ToString("#,0", CultureInfo.InvariantCulture));
-        // For a variable range this prints low-high, as in "600-1,200 ft". The unit is written
-        // once, after the upper value.
-        if (VariableTo is { } to) sb.Append('-').Append(to.ToString("#,0", CultureInfo.InvariantCulture));
+        // For a variable range this prints low-high, as in "600-1,200 ft" or "600 to more than
+        // 1,200 ft". The unit is written once, after the upper value.
+        if (VariableTo is { } to) sb.Append(MoreThan ? " to more than " : "-").Append(to.ToString("#,0", CultureInfo.InvariantCulture));
         sb.Append(' ').Append(Unit);
         // Any other trend value, or null, adds nothing to the text.
         switch (Trend)

@@ -596,6 +596,8 @@ internal static class WeatherParser
                 // becomes 19.4 kt, and ReportedUnit keeps the unit as written.
                 double factor = wind.Groups[4].Value switch { "MPS" => 1.943844, "KMH" => 0.539957, _ => 1.0 };
                 bool missing = wind.Groups[2].Value == "//";
+                // A missing speed reports no wind at all, so it is not taken for calm.
+                if (missing) { i++; return true; }
                 Wind = new Wind
                 {
                     Direction = wind.Groups[1].Value is "VRB" or "///" ? null : Int(wind.Groups[1].Value),
@@ -646,7 +648,7 @@ internal static class WeatherParser
                 int m = Int(meters.Groups[1].Value);
                 // 9999 means 10 km or more, and 0000 means less than 50 m. LessThan marks the
                 // latter.
-                Visibility = new Visibility { Meters = m == 9999 ? 10000 : m, OrMore = m == 9999, LessThan = m == 0, NoDirectionalVariation = meters.Groups[2].Success };
+                Visibility = new Visibility { Meters = m == 9999 ? 10000 : m == 0 ? 50 : m, OrMore = m == 9999, LessThan = m == 0, NoDirectionalVariation = meters.Groups[2].Success };
                 i++;
                 return true;
             }

@@ -147,16 +147,16 @@ internal sealed class AirportsPage : ToolPage
         _list.SetRows(_listed.Select(a => new TableView.Row([a.Code, a.Name, a.City, a.Country]) { Tooltip = a.ToString() }));
         _listNote.Text = _listed.Count == 0 ? L.T("AirportsNoMatch") : L.T("AirportsListed", Int(_listed.Count));
         _listNote.ForeColor = _listed.Count == 0 ? Theme.TextMuted : Theme.TextSoft;
-        SizeList(_listPanel.Height);
         _listPanel.AutoScrollPosition = Point.Empty;
+        SizeList(_listPanel.Height);
     }
 
     private void SizeList(int height)
     {
         _listPanel.Height = Math.Max(160, height);
         // The table is as tall as its rows and leaves room for the panel's vertical scroll bar, so
-        // no horizontal bar appears.
-        _list.Bounds = new Rectangle(0, 0, _listPanel.Width - SystemInformation.VerticalScrollBarWidth, _list.ContentHeight);
+        // no horizontal bar appears. It keeps its place under the panel's scroll offset.
+        _list.Bounds = new Rectangle(0, _listPanel.AutoScrollPosition.Y, _listPanel.Width - SystemInformation.VerticalScrollBarWidth, _list.ContentHeight);
     }
 
     private void Show(Airport? airport)

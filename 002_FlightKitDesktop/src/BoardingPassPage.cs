@@ -223,9 +223,10 @@ internal sealed class BoardingPassPage : ToolPage
 
     private void Decode()
     {
-        // Leading and trailing blanks and line breaks are dropped before parsing. The trimmed text
-        // is what becomes _barcode and feeds the QR code.
-        string text = _input.Text.Trim('\r', '\n', ' ');
+        // Leading blanks and trailing line breaks are dropped before parsing, as the library does;
+        // trailing blanks are barcode data. The trimmed text is what becomes _barcode and feeds the
+        // QR code.
+        string text = _input.Text.TrimStart().TrimEnd('\r', '\n');
         _pass = null;
         if (text.Length == 0)
         {

@@ -261,9 +261,12 @@ internal sealed class RoutePage : ToolPage
 
         const int padding = 22;
         int content = width - 2 * padding;
+        // AutoScroll offsets child positions, so the title is placed relative to the scrolled
+        // origin and the rest follows it.
+        var origin = _result.AutoScrollPosition;
 
-        _empty.Location = new Point(padding, 24);
-        _title.Location = new Point(padding, 16);
+        _empty.Location = new Point(padding, 24) + (Size)origin;
+        _title.Location = new Point(padding, 16) + (Size)origin;
         _cities.Bounds = new Rectangle(padding, _title.Bottom + 8, content, _cities.Height);
 
         int y = _cities.Bottom + 12;

@@ -92,6 +92,9 @@ public class CompensationTests
         var r = Request("CDG", "LHR");
         r.Disruption = DisruptionType.DeniedBoarding;
         Assert.Equal(250m, Eu(r).Amount);
+        // Extraordinary circumstances do not excuse an involuntary denied boarding.
+        r.ExtraordinaryCircumstances = true;
+        Assert.Equal(250m, Eu(r).Amount);
         r.Volunteered = true;
         Assert.False(Eu(r).Eligible);
         Assert.Contains(CompensationReason.VolunteeredSeat, Eu(r).Reasons);

@@ -75,6 +75,12 @@ public sealed class DesktopTests : IDisposable
         // A longer flight time lands on the next day; a missing airport shows the prompt.
         Field<NumericUpDown>(page, "_hours").Value = 20;
         Assert.Contains("+1", Field<Label>(page, "_dayChange").Text);
+        // A change made while the result is scrolled keeps the title at the top of the content.
+        _form.Size = _form.MinimumSize;
+        var result = (ScrollableControl)Field<Control>(page, "_title").Parent;
+        result.AutoScrollPosition = new System.Drawing.Point(0, 80);
+        Field<NumericUpDown>(page, "_hours").Value = 21;
+        Assert.Equal(16, Field<Control>(page, "_title").Top - result.AutoScrollPosition.Y);
         page.SetAirports(Airports.Get("JFK"), null);
         Assert.True(Field<Label>(page, "_empty").Visible);
     }
@@ -86,8 +92,12 @@ public sealed class DesktopTests : IDisposable
         var page = Page<AirportsPage>();
         Field<TextBox>(page, "_search").Text = "xqzxqz";
         Assert.Equal(L.T("AirportsNoMatch"), Field<Label>(page, "_listNote").Text);
+        // A new list starts at the top, even when the one before it was scrolled down.
+        Field<TextBox>(page, "_search").Text = "international";
+        Field<Panel>(page, "_listPanel").AutoScrollPosition = new System.Drawing.Point(0, 1000);
         Field<TextBox>(page, "_search").Text = "lax";
         var list = Field<TableView>(page, "_list");
+        Assert.Equal(0, list.Top);
         ClickRow(list, 0);
         Assert.Equal("LAX", Field<Airport>(page, "_shown").Iata);
         Assert.Contains(Field<List<Airport>>(page, "_neighbours"), a => a.Iata != "LAX");
@@ -110,6 +120,10 @@ public sealed class DesktopTests : IDisposable
         Assert.StartsWith("17 kt", Tile(Field<StatTile>(page, "_along")));
         Assert.StartsWith("10 kt", Tile(Field<StatTile>(page, "_cross")));
 
+        // A TAF pasted without its leading word is still read as a TAF.
+        Field<TextBox>(page, "_input").Text = "LFPG 201100Z 2012/2118 24012KT 9999 SCT030";
+        Assert.Equal(L.T("WeatherReadTaf", 1), Field<Label>(page, "_status").Text);
+
         Field<TextBox>(page, "_input").Text = "good morning from the tower";
         Assert.Equal(L.T("WeatherBad"), Field<Label>(page, "_status").Text);
     }
@@ -131,6 +145,9 @@ public sealed class DesktopTests : IDisposable
         Assert.Contains(rows, r => r.Cells.Length > 1 && r.Cells[1] == "LH 3664");
 
         var input = Field<TextBox>(page, "_input");
+        // Trailing blanks of the airline's data are part of the barcode that the QR code carries.
+        input.Text = "M1MARTIN/CLAIRE       EX7K2QP CDGJFKAF 0006 366Y034C0112 104AB  ";
+        Assert.Equal(input.Text, Field<string>(page, "_barcode"));
         input.Text = BoardingPassTests.Example.Substring(0, 40);
         Assert.Equal(L.T("BarcodeBad"), Field<Label>(page, "_readStatus").Text);
         Assert.True(Field<Label>(page, "_empty").Visible);

@@ -138,7 +138,9 @@ public class BoardingPassTests
         Assert.False(BoardingPass.TryParse("   ", out _));
         Assert.Throws<FormatException>(() => BoardingPass.Parse("M1SHORT"));
         // A leg whose airport codes are not where they belong.
-        Assert.Throws<FormatException>(() => BoardingPass.Parse("M1DOE/JOHN            EABC123            "));
+        Assert.Throws<FormatException>(() => BoardingPass.Parse("M1DOE/JOHN            EABC123            ".PadRight(60)));
+        // A barcode cut short inside its leg, before the seat and the check-in sequence.
+        Assert.False(BoardingPass.TryParse("M1MARTIN/CLAIRE       EX7K2QP CDGJFKAF 0006 366Y034C0112 100".Substring(0, 50), out _));
         Assert.Throws<InvalidOperationException>(() => new BoardingPass { PassengerName = "DOE/JOHN" }.Encode());
     }
 

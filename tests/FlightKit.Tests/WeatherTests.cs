@@ -48,6 +48,18 @@ public class WeatherTests
     }
 
     [Fact]
+    public void ReadsMissingWindFogAndARunwayVisualRangeAboveItsLimit()
+    {
+        var m = Metar.Parse("METAR EGLL 201020Z AUTO /////KT 0000 R27L/0600VP1500FT FG VV001 10/10 Q1012", Reference);
+        // A wind that the station could not measure is not calm.
+        Assert.Null(m.Wind);
+        Assert.DoesNotContain("calm", m.ToPlainText());
+        Assert.Equal("less than 50 m", m.Visibility!.ToString());
+        Assert.Equal("RWY 27L: 600 to more than 1,500 ft", m.RunwayVisualRanges.Single().ToString());
+        Assert.Empty(m.Unparsed);
+    }
+
+    [Fact]
     public void FlightCategoryThresholds()
     {
         FlightCategory Of(string groups) => Metar.Parse("LFPG 201030Z 00000KT " + groups, Reference).FlightCategory;
