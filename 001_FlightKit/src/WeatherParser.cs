@@ -552,18 +552,18 @@ internal static class WeatherParser
         }
         DateTime? best = null;
         DateTime monthAnchor = new(reference.Year, reference.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-        for (int offset = -1; offset <= 1; offset++)
+        for (int offset = -2; offset <= 1; offset++)
         {
             DateTime anchor = monthAnchor.AddMonths(offset);
             if (day > DateTime.DaysInMonth(anchor.Year, anchor.Month))
             {
                 continue;
             }
-            // Each candidate keeps the reference month's year and month shifted by -1, 0 or +1, so
-            // only the previous, current and next month are tried. Example: day 31 at 2300Z
+            // Each candidate keeps the reference month's year and month shifted by -2 to +1, so the
+            // two previous, the current and the next month are tried. Example: day 31 at 2300Z
             // against 1 March 0100Z resolves to 31 January, 2300Z, because February has no 31st.
             DateTime candidate = anchor.AddDays(day - 1).AddHours(hour).AddMinutes(minute);
-            // Ties keep the earlier candidate, because the loop runs from the previous month
+            // Ties keep the earlier candidate, because the loop runs from the earliest month
             // forward and only a strictly smaller distance replaces the best.
             if (best is null || Math.Abs((candidate - reference).TotalHours) < Math.Abs((best.Value - reference).TotalHours))
             {

@@ -317,14 +317,15 @@ internal sealed class BoardingPassPage : ToolPage
             PassengerStatus = '1',
         });
 
-        // When Encode rejects the form with InvalidOperationException, the output box is emptied
-        // and the result pane shows its empty state.
+        // The card shows the pass read back from the barcode, so it matches the QR code. When
+        // Encode rejects the form, or its barcode does not read back (an airport without an IATA
+        // code), the output box is emptied and the result pane shows its empty state.
         try
         {
             _barcode = pass.Encode();
-            _pass = pass;
+            _pass = BoardingPass.Parse(_barcode, _date.Value);
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException)
         {
             _barcode = "";
             _pass = null;
@@ -563,12 +564,14 @@ internal sealed class BoardingPassPage : ToolPage
         }
         const int pad = 22;
         int cw = w - pad * 2;
-        _empty.Location = new Point(pad, 24);
+        // AutoScroll offsets child positions, so the layout starts from the scrolled origin.
+        var origin = _result.AutoScrollPosition;
+        _empty.Location = new Point(pad, 24) + (Size)origin;
         _empty.Width = cw;
         Theme.FitHeight(_empty);
 
         // The card is capped at 860 px wide and reaches 4 px past the padding on each side.
-        _card.Bounds = new Rectangle(pad - 4, 16, Math.Min(cw + 8, 860), 270);
+        _card.Bounds = new Rectangle(pad - 4, 16 + origin.Y, Math.Min(cw + 8, 860), 270);
         int top = _card.Bottom + 10;
         _savePng.Location = new Point(pad, top);
         _copyText.Location = new Point(_savePng.Right + 8, top);

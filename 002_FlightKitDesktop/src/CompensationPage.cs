@@ -279,10 +279,12 @@ internal sealed class CompensationPage : ToolPage
         if (width < 300) return;
         const int pad = 26;
         int inner = width - pad * 2;
+        // AutoScroll offsets child positions, so the layout starts from the scrolled origin.
+        var origin = _result.AutoScrollPosition;
 
-        _empty.Location = new Point(pad, 24);
+        _empty.Location = new Point(pad, 24) + (Size)origin;
 
-        _amount.Location = new Point(pad - 4, 14);
+        _amount.Location = new Point(pad - 4, 14) + (Size)origin;
         _headline.Bounds = new Rectangle(pad, _amount.Bottom + 2, inner, _headline.Height);
         _sub.Bounds = new Rectangle(pad, _headline.Bottom + 4, inner, _sub.Height);
 

@@ -138,7 +138,11 @@ public sealed class DesktopTests : IDisposable
         var card = Field<BoardingPassCard>(page, "_card");
         Assert.Equal(("YUL", "FRA", "SAMPLE / ALEX"), (card.View!.FromCode, card.View.ToCode, card.View.Passenger));
         Assert.NotNull(card.View.Qr);
+        // Another leg picked while the result is scrolled keeps the card at the top of the content.
+        var result = (ScrollableControl)card.Parent;
+        result.AutoScrollPosition = new System.Drawing.Point(0, 300);
         leg.SelectedIndex = 1;
+        Assert.Equal(16, card.Top - result.AutoScrollPosition.Y);
         Assert.Equal(("FRA", "GVA"), (card.View!.FromCode, card.View.ToCode));
         var rows = Field<List<TableView.Row>>(Field<TableView>(page, "_fields"), "_rows");
         Assert.Contains(rows, r => r.IsGroup && r.Cells[0] == "Flight 2 of 2");
@@ -166,11 +170,16 @@ public sealed class DesktopTests : IDisposable
         var card = Field<BoardingPassCard>(page, "_card");
         Assert.Equal(("CDG", "JFK", "MARTIN / CLAIRE"), (card.View!.FromCode, card.View.ToCode, card.View.Passenger));
         Assert.NotNull(card.View.Qr);
+        // An airport without an IATA code gives a barcode that does not read back: no pass.
+        Field<AirportPicker>(page, "_from").Airport = Airports.Find("CYAV");
+        Assert.Equal("", Field<TextBox>(page, "_output").Text);
+        Assert.Null(Field<BoardingPass?>(page, "_pass"));
     }
 
     [Fact]
     public void CompensationPageGivesTheAmounts()
     {
+        Click(Field<NavList>(_form, "_nav"), 60, 4 * 56 + 20);
         var page = Page<CompensationPage>();
         var amount = Field<Label>(page, "_amount");
         Field<NumericUpDown>(page, "_delayMinutes").Value = 0;
@@ -180,6 +189,13 @@ public sealed class DesktopTests : IDisposable
         Assert.Equal("€0", amount.Text);
 
         var disruption = Field<ComboBox>(page, "_disruption");
+        // A change made while the result is scrolled keeps the amount at the top of the content.
+        _form.Size = _form.MinimumSize;
+        var result = (ScrollableControl)amount.Parent;
+        result.AutoScrollPosition = new System.Drawing.Point(0, 60);
+        Field<NumericUpDown>(page, "_delayMinutes").Value = 5;
+        Assert.Equal(14, amount.Top - result.AutoScrollPosition.Y);
+
         disruption.SelectedIndex = 1;
         Assert.Equal("€600", amount.Text);
         Field<NumericUpDown>(page, "_notice").Value = 20;

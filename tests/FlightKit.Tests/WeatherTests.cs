@@ -24,6 +24,9 @@ public class WeatherTests
         Assert.StartsWith("METAR LFPG — Charles de Gaulle International Airport, Paris", text);
         Assert.Contains("light rain", text);
         Assert.Contains("gusts 28 kt", text);
+        // The nearest day 31 to 1 March is in January, as February has none.
+        Assert.Equal(new DateTimeOffset(2024, 1, 31, 23, 0, 0, TimeSpan.Zero),
+            Metar.Parse("LFPG 312300Z 27010KT 9999", new DateTime(2024, 3, 1, 1, 0, 0, DateTimeKind.Utc)).ObservedAt);
     }
 
     [Fact]
