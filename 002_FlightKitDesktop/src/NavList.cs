@@ -61,8 +61,9 @@ public sealed class NavList : Control
     {
         // Maps the pointer to a row. For example, Y = 130 gives row 2.
         var idx = e.Y / 56;
-        // A pointer outside the control's width or below the last row clears the hover.
-        if (e.X < 0 || e.X >= Width || idx < 0 || idx >= _items.Count) idx = -1;
+        // A pointer outside the control's width, above it or below the last row clears the hover.
+        // Y is tested itself, since the division gives row 0 for Y from -55 to -1.
+        if (e.X < 0 || e.X >= Width || e.Y < 0 || idx >= _items.Count) idx = -1;
         // The control repaints only when the hovered row changes, not on every mouse move.
         if (idx != _hover)
         {
@@ -83,8 +84,9 @@ public sealed class NavList : Control
     {
         base.OnMouseClick(e);
         var idx = e.Y / 56;
-        // Clicks below the last row are ignored, so the selection never points past _items.
-        if (idx < 0 || idx >= _items.Count) return;
+        // Clicks outside the rows are ignored, so the selection never points past _items. Mono
+        // raises a click where the button is released, even off the control.
+        if (e.X < 0 || e.X >= Width || e.Y < 0 || idx >= _items.Count) return;
         SelectedIndex = idx;
         Invalidate();
         // The event is raised on every valid click, even when the same row is clicked again.

@@ -54,6 +54,10 @@ public sealed class DesktopTests : IDisposable
         Assert.True(Page<RoutePage>().Visible);
         Click(nav, 60, 2 * 56 + 20);
         Assert.Equal(2, _form.CurrentPage);
+        // A press dragged off the sidebar before its release opens nothing.
+        Click(nav, 60, -20);
+        Click(nav, nav.Width + 40, 20);
+        Assert.Equal(2, _form.CurrentPage);
         Assert.True(Page<WeatherPage>().Visible);
         Assert.False(Page<RoutePage>().Visible);
         Assert.Equal(L.T("StatusHint"), Field<Label>(_form, "_status").Text);
