@@ -260,7 +260,9 @@ internal sealed class AirportPicker : UserControl
         private int ItemAt(Point p)
         {
             var index = (p.Y - 1) / ItemHeight;
-            return p.Y >= 1 && index < _items.Count ? index : -1;
+            // Under Mono a click comes where the button is released, so a point off the list
+            // is no item.
+            return p.Y >= 1 && p.X >= 0 && p.X < Width && index < _items.Count ? index : -1;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)

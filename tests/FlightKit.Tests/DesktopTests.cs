@@ -69,6 +69,15 @@ public sealed class DesktopTests : IDisposable
         var page = Page<RoutePage>();
         Field<DateTimePicker>(page, "_date").Value = new DateTime(2025, 7, 1);
         Assert.Equal(("CDG", "JFK"), (page.From!.Iata, page.To!.Iata));
+        // A press on a match that is dragged off the list before its release picks nothing.
+        var picker = Field<AirportPicker>(page, "_from");
+        Field<TextBox>(picker, "_box").Text = "tokyo";
+        var matches = Field<Control>(picker, "_list");
+        Click(matches, matches.Width + 40, 10);
+        Assert.Equal("CDG", page.From!.Iata);
+        Click(matches, 10, 10);
+        Assert.Equal("Tokyo", page.From!.City);
+        page.SetAirports(Airports.Get("CDG"), Airports.Get("JFK"));
         Assert.Equal("5,834 km", Tile(Field<StatTile>(page, "_distance")));
         Assert.Equal("7 h 30 min", Tile(Field<StatTile>(page, "_duration")));
         Assert.Equal("292° WNW", Tile(Field<StatTile>(page, "_course")));
