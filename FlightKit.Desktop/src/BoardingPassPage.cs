@@ -260,8 +260,8 @@ internal sealed class BoardingPassPage : ToolPage
         {
             for (int i = 0; i < _pass.Legs.Count; i++)
             {
-                var l = _pass.Legs[i];
-                _leg.Items.Add(L.T("LegItem", i + 1, l.From, l.To, $"{l.OperatingCarrier} {l.FlightNumberDisplay}"));
+                var leg = _pass.Legs[i];
+                _leg.Items.Add(L.T("LegItem", i + 1, leg.From, leg.To, $"{leg.OperatingCarrier} {leg.FlightNumberDisplay}"));
             }
         }
         // The leg picker appears only when there is more than one leg. A single leg is always
@@ -423,7 +423,7 @@ internal sealed class BoardingPassPage : ToolPage
         Add(L.T("PassengerType"), pass.PassengerDescriptionText, pass.PassengerDescription?.ToString() ?? "");
         Add(L.T("CheckInSource"), pass.SourceOfCheckInText, pass.SourceOfCheckIn?.ToString() ?? "");
         Add(L.T("IssuedBy"), JoinNonEmpty(pass.IssuingAirline, pass.SourceOfIssuanceText), pass.SourceOfIssuance?.ToString() ?? "");
-        Add(L.T("IssueDate"), pass.IssueDate is DateTime i ? ToolPage.DateText(i) : null, pass.DateOfIssue ?? "");
+        Add(L.T("IssueDate"), pass.IssueDate is DateTime issued ? ToolPage.DateText(issued) : null, pass.DateOfIssue ?? "");
         Add(L.T("DocumentType"),
             pass.DocumentType == 'B' ? L.T("DocBoardingPass")
             : pass.DocumentType == 'I' ? L.T("DocItinerary")

@@ -127,8 +127,8 @@ internal sealed class CompensationPage : ToolPage
         _result = new CardPanel { Dock = DockStyle.Fill, AutoScroll = true };
         _empty = Theme.MakeLabel(L.T("PickTwoAirports"), Theme.Body, Theme.TextMuted);
         _amount = Theme.MakeLabel("", Theme.Display(44), Theme.AccentLight);
-        _headline = Theme.MakeEllipsisLabel("", width: 500, style: Theme.Medium);
-        _sub = Theme.MakeEllipsisLabel("", width: 500, style: Theme.Body, color: Theme.TextMuted);
+        _headline = Theme.MakeEllipsisLabel("", width: 500, font: Theme.Medium);
+        _sub = Theme.MakeEllipsisLabel("", width: 500, font: Theme.Body, color: Theme.TextMuted);
         _eu = new ResultBlock();
         _uk = new ResultBlock();
         _rightsTitle = Heading(L.T("OtherRights"));

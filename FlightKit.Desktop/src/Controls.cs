@@ -57,9 +57,9 @@ internal sealed class BoardingPassCard : Control
 
         // The shadow is the same rounded card offset 3 px right and 5 px down, filled in
         // translucent black before the paper.
-        using (SolidBrush sh = new(Color.FromArgb(90, 0, 0, 0)))
+        using (SolidBrush shadow = new(Color.FromArgb(90, 0, 0, 0)))
         using (System.Drawing.Drawing2D.GraphicsPath path = Theme.RoundedRect(new RectangleF(card.X + 3f, card.Y + 5f, card.Width, card.Height), 14f))
-            g.FillPath(sh, path);
+            g.FillPath(shadow, path);
 
         using (SolidBrush paper = new(Theme.Paper))
         using (System.Drawing.Drawing2D.GraphicsPath path = Theme.RoundedRect(card, 14f))

@@ -41,7 +41,7 @@ public sealed class MainForm : Form
         // Falls back to a 1600x1000 area when there is no primary screen.
         var work = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1600, 1000);
         // Keeps a margin inside the working area. A 1366x728 area gives 1306x688, but MinimumSize
-        // below still enlarges that to 1220x760.
+        // below still enlarges that to 1306x760.
         Size = new Size(Math.Min(1400, work.Width - 60), Math.Min(920, work.Height - 40));
         MinimumSize = new Size(1220, 760);
         StartPosition = FormStartPosition.CenterScreen;
@@ -133,8 +133,8 @@ public sealed class MainForm : Form
         };
         var logo = Theme.MakeLabel("FLIGHT", Theme.Title, Theme.Text);
         logo.Location = new Point(20, 12);
-        var logo2 = Theme.MakeLabel("KIT", Theme.Title, Theme.Accent);
-        logo2.Location = new Point(logo.Left + logo.PreferredWidth - 8, 12);
+        var logoKit = Theme.MakeLabel("KIT", Theme.Title, Theme.Accent);
+        logoKit.Location = new Point(logo.Left + logo.PreferredWidth - 8, 12);
 
         // The tagline is shown upper-cased in the current culture, while the tooltip keeps the
         // original casing.
@@ -144,7 +144,7 @@ public sealed class MainForm : Form
         _tips.SetToolTip(tagline, L.T("Tagline"));
 
         _header.Controls.Add(logo);
-        _header.Controls.Add(logo2);
+        _header.Controls.Add(logoKit);
         _header.Controls.Add(tagline);
 
         // Current UTC time, right-aligned (updates every 10 s).

@@ -227,10 +227,10 @@ internal sealed class RoutePage : ToolPage
         // The chosen local wall time, taken as local time at the departure airport.
         var chosen = _date.Value.Date + _time.Value.TimeOfDay;
         var schedule = route.Schedule(chosen, actual);
-        // The gap is taken at the departure instant, so a daylight-saving shift at either end is
-        // taken into account.
-        var gap = route.TimeDifference(schedule.Departure);
-        _difference.Set(Offset(gap), L.T("TimeDifferenceSub", to.City));
+        // The difference is taken at the departure instant, so a daylight-saving shift at either
+        // end is taken into account.
+        var difference = route.TimeDifference(schedule.Departure);
+        _difference.Set(Offset(difference), L.T("TimeDifferenceSub", to.City));
 
         bool zoned = from.TimeZone is not null && to.TimeZone is not null;
         _depart.Text = L.T("DepartsAt", DateTimeText(schedule.Departure), from.City, Utc(schedule.Departure.Offset));
@@ -302,8 +302,8 @@ internal sealed class RoutePage : ToolPage
         _dayChange.Location = new Point(padding + content - _dayChange.PreferredWidth, y + 34);
         // The arrival line is narrowed so it does not run under the day-change badge on its right;
         // the departure line above keeps the full width.
-        int gapWidth = content - (_dayChange.Text.Length > 0 ? _dayChange.PreferredWidth + 12 : 0);
+        int arriveWidth = content - (_dayChange.Text.Length > 0 ? _dayChange.PreferredWidth + 12 : 0);
         _depart.Bounds = new Rectangle(padding, y, content, _depart.Height);
-        _arrive.Bounds = new Rectangle(padding, y + 30, gapWidth, _arrive.Height);
+        _arrive.Bounds = new Rectangle(padding, y + 30, arriveWidth, _arrive.Height);
     }
 }

@@ -98,9 +98,9 @@ internal static class Theme
     };
 
     /// <summary>A one-line label of fixed width that ends in "…" when the text is longer.</summary>
-    public static Label MakeEllipsisLabel(string text, int width, Font? style = null, Color? color = null)
+    public static Label MakeEllipsisLabel(string text, int width, Font? font = null, Color? color = null)
     {
-        var font = style ?? Body;
+        font ??= Body;
         return new Label
         {
             Text = text,
@@ -220,8 +220,8 @@ internal static class Theme
     // TextFormatFlags.EndEllipsis, which Mono ignores on a single line.
     public static string FitText(string text, Font font, int width)
     {
-        const TextFormatFlags measure = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix;
-        int Measure(string s) => TextRenderer.MeasureText(s, font, Size.Empty, measure).Width;
+        const TextFormatFlags flags = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix;
+        int Measure(string s) => TextRenderer.MeasureText(s, font, Size.Empty, flags).Width;
         if (Measure(text) <= width) return text;
         // The longest start of the text that still fits together with the ellipsis.
         int lo = 0, hi = text.Length - 1;

@@ -105,7 +105,7 @@ public static class Airports
         string upperQuery = query.Trim().ToUpperInvariant();
         var data = Data.Value;
 
-        var scored = new List<(Airport a, int s)>();
+        var scored = new List<(Airport airport, int score)>();
         for (int i = 0; i < data.All.Count; i++)
         {
             var a = data.All[i];
@@ -116,11 +116,11 @@ public static class Airports
         // Ties fall back to IATA airports first, then name in ordinal order, which keeps results
         // stable between calls.
         return scored
-            .OrderByDescending(s => s.s)
-            .ThenBy(s => s.a.Iata.Length == 0 ? 1 : 0)
-            .ThenBy(s => s.a.Name, StringComparer.Ordinal)
+            .OrderByDescending(s => s.score)
+            .ThenBy(s => s.airport.Iata.Length == 0 ? 1 : 0)
+            .ThenBy(s => s.airport.Name, StringComparer.Ordinal)
             .Take(maxResults)
-            .Select(s => s.a)
+            .Select(s => s.airport)
             .ToList();
     }
 

@@ -113,11 +113,11 @@ public sealed class BoardingPass
 		if (!char.IsLetter(pass.FormatCode))
 			throw new FormatException("A boarding pass barcode starts with a format code letter (usually M).");
 
-		var legCode = r.Char();
+		var legDigit = r.Char();
 		// Parsing accepts 1 to 9 legs, while Encode writes only 1 to 4.
-		if (legCode < '1' || legCode > '9')
+		if (legDigit < '1' || legDigit > '9')
 			throw new FormatException("The number of legs (second character) must be a digit.");
-		int legs = legCode - '0';
+		int legs = legDigit - '0';
 
 		// The name has a fixed width of 20 characters with trailing blanks, so only the right side
 		// is trimmed here.
@@ -156,8 +156,8 @@ public sealed class BoardingPass
 				// Skips the '>' marker; the next character is the version digit, and a non-digit
 				// leaves Version null.
 				sec.Char();
-				char headerSize = sec.Char();
-				pass.Version = char.IsDigit(headerSize) ? headerSize - '0' : null;
+				char versionDigit = sec.Char();
+				pass.Version = char.IsDigit(versionDigit) ? versionDigit - '0' : null;
 				// The header's own hex size limits its reader, so unknown trailing header fields
 				// are never read as leg data.
 				var header = new Reader(sec.Take(sec.Hex()));

@@ -139,7 +139,7 @@ namespace FlightKit
             }
 
             bool eligible = false;
-            bool posMayBeHalved = false;
+            bool mayBeHalved = false;
 
             switch (request.Disruption)
             {
@@ -152,7 +152,7 @@ namespace FlightKit
                         reasons.Add(CompensationReason.DelayThreeHoursOrMore);
                         if (band == 3 && request.ArrivalDelay < TimeSpan.FromHours(4))
                         {
-                            posMayBeHalved = true;
+                            mayBeHalved = true;
                             reasons.Add(CompensationReason.LongHaulDelayMayBeHalved);
                         }
                     }
@@ -187,7 +187,7 @@ namespace FlightKit
                         reasons.Add(CompensationReason.CancellationEligible);
                         // Halving depends on how late the reroute arrived, against the band's
                         // threshold.
-                        posMayBeHalved = ReroutingHalves(request, band, reasons);
+                        mayBeHalved = ReroutingHalves(request, band, reasons);
                     }
                     break;
 
@@ -200,18 +200,18 @@ namespace FlightKit
                     {
                         eligible = true;
                         reasons.Add(CompensationReason.DeniedBoardingEligible);
-                        posMayBeHalved = ReroutingHalves(request, band, reasons);
+                        mayBeHalved = ReroutingHalves(request, band, reasons);
                     }
                     break;
             }
 
             result.Eligible = eligible;
             // Halving is only reported when there is something to pay.
-            result.MayBeHalved = eligible && posMayBeHalved;
+            result.MayBeHalved = eligible && mayBeHalved;
             // For example, EU band 2 halved is 400 / 2 = 200, and UK band 3 halved is 520 / 2 =
             // 260.
             result.Amount = eligible
-                ? (posMayBeHalved ? result.BandAmount / 2m : result.BandAmount)
+                ? (mayBeHalved ? result.BandAmount / 2m : result.BandAmount)
                 : 0m;
             result.Reasons = reasons;
             return result;

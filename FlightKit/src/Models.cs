@@ -16,9 +16,9 @@ public sealed record Wind {
 	/// Calm requires both sustained speed and any gust to be zero.
 	/// </summary>
 	public bool IsCalm => SpeedKnots == 0d && (GustKnots ?? 0d) == 0d;
-	public double SpeedKmh => SpeedKnots * 1.852d;
+	public double SpeedKmh => SpeedKnots * Geo.KmPerNauticalMile;
 	public double SpeedMetersPerSecond => SpeedKnots * 0.514444d;
-	public double? GustKmh => GustKnots * 1.852d;
+	public double? GustKmh => GustKnots * Geo.KmPerNauticalMile;
 
 	/// <summary>Compute headwind and right crosswind for a runway heading.</summary>
 	public WindComponents? ComponentsFor(double runwayHeading, bool useGust = false) {
@@ -30,7 +30,7 @@ public sealed record Wind {
 		// Angle is wind-from direction minus runway heading in radians; cos gives headwind
 		// (negative means tailwind), sin gives crosswind from the right. Example: wind 300° at 20
 		// kt on runway 270 gives about 17.3 kt headwind and 10 kt crosswind.
-		double angle = ((double)Direction.Value - runwayHeading) * Math.PI / 180d;
+		double angle = (Direction.Value - runwayHeading) * Math.PI / 180d;
 		return new WindComponents(speed * Math.Cos(angle), speed * Math.Sin(angle));
 	}
 
@@ -67,8 +67,8 @@ public sealed record Visibility {
 	/// </summary>
 	public double Miles => StatuteMiles ?? (Meters / 1609.344d);
 	public override string ToString() {
-		var unit = StatuteMiles != null ? FormattableString.Invariant($"{StatuteMiles.Value:0.##} SM") :
+		var amount = StatuteMiles != null ? FormattableString.Invariant($"{StatuteMiles.Value:0.##} SM") :
 			Meters >= 5000 ? FormattableString.Invariant($"{Meters / 1000d:0.#} km") : FormattableString.Invariant($"{Meters:#,0} m");
-		return (LessThan ? "less than " : "") + unit + (OrMore ? " or more" : "");
+		return (LessThan ? "less than " : "") + amount + (OrMore ? " or more" : "");
 	}
 }

@@ -125,7 +125,7 @@ public abstract class WeatherConditions
     public SkyClear SkyClear { get; internal set; }
 
     /// <summary>The lowest ceiling (broken, overcast or vertical visibility) in feet, or null when there is none.</summary>
-    public int? CeilingFeet => Clouds.Where(c => c.IsCeiling && c.BaseFeet is not null).Select(c => (int?)c.BaseFeet!.Value).Min();
+    public int? CeilingFeet => Clouds.Where(c => c.IsCeiling && c.BaseFeet is not null).Select(c => c.BaseFeet).Min();
 
     /// <summary>The flight category this report implies.</summary>
     public FlightCategory FlightCategory
