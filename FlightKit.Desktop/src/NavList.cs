@@ -29,8 +29,8 @@ public sealed class NavList : Control
         var g = pe.Graphics;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         g.Clear(Theme.Surface);
-        // Every row is 56 px high. The same value is used for hit testing in OnMouseMove and
-        // OnMouseClick, and the values must stay equal.
+        // Every row is 56 px high. The same value is used for hit testing in RowAt, and the values
+        // must stay equal.
         const int h = 56;
         for (var i = 0; i < _items.Count; i++)
         {
@@ -57,13 +57,19 @@ public sealed class NavList : Control
         }
     }
 
+    // Maps the pointer to a row. For example, Y = 130 gives row 2. A pointer outside the control's
+    // width, above it or below the last row gives -1. Y is tested itself, since the division gives
+    // row 0 for Y from -55 to -1.
+    private int RowAt(Point p)
+    {
+        var idx = p.Y / 56;
+        return p.X < 0 || p.X >= Width || p.Y < 0 || idx >= _items.Count ? -1 : idx;
+    }
+
     protected override void OnMouseMove(MouseEventArgs e)
     {
-        // Maps the pointer to a row. For example, Y = 130 gives row 2.
-        var idx = e.Y / 56;
-        // A pointer outside the control's width, above it or below the last row clears the hover.
-        // Y is tested itself, since the division gives row 0 for Y from -55 to -1.
-        if (e.X < 0 || e.X >= Width || e.Y < 0 || idx >= _items.Count) idx = -1;
+        // A pointer off the rows clears the hover.
+        var idx = RowAt(e.Location);
         // The control repaints only when the hovered row changes, not on every mouse move.
         if (idx != _hover)
         {
@@ -83,10 +89,10 @@ public sealed class NavList : Control
     protected override void OnMouseClick(MouseEventArgs e)
     {
         base.OnMouseClick(e);
-        var idx = e.Y / 56;
+        var idx = RowAt(e.Location);
         // Clicks outside the rows are ignored, so the selection never points past _items. Mono
         // raises a click where the button is released, even off the control.
-        if (e.X < 0 || e.X >= Width || e.Y < 0 || idx >= _items.Count) return;
+        if (idx < 0) return;
         SelectedIndex = idx;
         Invalidate();
         // The event is raised on every valid click, even when the same row is clicked again.
