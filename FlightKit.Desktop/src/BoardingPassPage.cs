@@ -63,12 +63,9 @@ internal sealed class BoardingPassPage : ToolPage
         _input.PlaceholderText = L.T("BarcodePlaceholder");
         host.Tips.SetToolTip(_input, L.T("BarcodeTip"));
 
-        var example = Theme.MakeButton(L.T("Example"), false);
-        var paste = Theme.MakeButton(L.T("Paste"), false);
-        var clear = Theme.MakeButton(L.T("Clear"), false);
-        example.Location = new Point(pad, _input.Bottom + 10);
-        paste.Location = new Point(example.Right + 8, example.Top);
-        clear.Location = new Point(paste.Right + 8, example.Top);
+        // Paste trims only line breaks. Inner spaces are part of the fixed-width barcode fields and
+        // must survive.
+        var (example, paste, clear) = InputButtons(_input, pad, _input.Bottom + 10, '\r', '\n');
 
         _readStatus = Theme.MakeWrapLabel(L.T("BarcodeHint"), w);
         _readStatus.Location = new Point(pad, example.Bottom + 14);
@@ -169,25 +166,6 @@ internal sealed class BoardingPassPage : ToolPage
         };
         _input.TextChanged += (_, _) => Decode();
         example.Click += (_, _) => _input.Text = Example;
-        paste.Click += (_, _) =>
-        {
-            try
-            {
-                if (Clipboard.ContainsText())
-                {
-                    // Only line breaks are trimmed here. Inner spaces are part of the fixed-width
-                    // barcode fields and must survive.
-                    _input.Text = Clipboard.GetText().Trim('\r', '\n');
-                }
-            }
-            catch
-            {
-                // Any failure while reading the clipboard is reported in the status bar instead of
-                // being raised from the click handler.
-                host.ShowStatus(L.T("PasteFailed"));
-            }
-        };
-        clear.Click += (_, _) => { _input.Clear(); _input.Focus(); };
 
         _leg.SelectedIndexChanged += (_, _) => ShowPass();
         _from.AirportChanged += (_, _) => BuildFromForm();

@@ -95,6 +95,39 @@ internal abstract class ToolPage : UserControl
     /// <summary>The heading at the top of a card.</summary>
     protected Label Heading(string text) => Theme.MakeLabel(text, Theme.Section, Theme.Text);
 
+    /// <summary>
+    /// The Example, Paste and Clear buttons in a row at x, y under a text input. Paste puts the
+    /// clipboard's text, trimmed of the given characters (or of white space when none are given),
+    /// into the input, and Clear empties it. The caller wires Example and adds the buttons.
+    /// </summary>
+    protected (Button Example, Button Paste, Button Clear) InputButtons(TextBox input, int x, int y, params char[] trim)
+    {
+        var example = Theme.MakeButton(L.T("Example"), false);
+        var paste = Theme.MakeButton(L.T("Paste"), false);
+        var clear = Theme.MakeButton(L.T("Clear"), false);
+        example.Location = new Point(x, y);
+        paste.Location = new Point(example.Right + 8, example.Top);
+        clear.Location = new Point(paste.Right + 8, example.Top);
+        paste.Click += (_, _) =>
+        {
+            try
+            {
+                if (Clipboard.ContainsText())
+                {
+                    input.Text = Clipboard.GetText().Trim(trim);
+                }
+            }
+            catch
+            {
+                // Any failure while reading the clipboard is reported in the status bar instead of
+                // being raised from the click handler.
+                Host.ShowStatus(L.T("PasteFailed"));
+            }
+        };
+        clear.Click += (_, _) => { input.Clear(); input.Focus(); };
+        return (example, paste, clear);
+    }
+
     /// <summary>An empty gap of the given size, docked to an edge.</summary>
     protected Control Spacer(DockStyle dock, int size) => new Panel { Dock = dock, Width = size, Height = size };
 
