@@ -602,7 +602,7 @@ internal static class WeatherParser
                 {
                     Direction = wind.Groups[1].Value is "VRB" or "///" ? null : Int(wind.Groups[1].Value),
                     IsVariable = wind.Groups[1].Value == "VRB",
-                    SpeedKnots = missing ? 0 : Math.Round(Int(wind.Groups[2].Value) * factor, 1),
+                    SpeedKnots = Math.Round(Int(wind.Groups[2].Value) * factor, 1),
                     GustKnots = wind.Groups[3].Success ? Math.Round(Int(wind.Groups[3].Value) * factor, 1) : null,
                     ReportedUnit = wind.Groups[4].Value,
                 };
